@@ -1,0 +1,1 @@
+static class ProductVersion {internal static string Value => typeof(ProductVersion).Assembly.GetName().Version!.ToString(3);}
