@@ -44,7 +44,7 @@ public sealed class GliderReferenceClient : IDisposable
 
     public static Uri BuildUri(string? type, double? wingspan, bool? flapped)
     {
-        type = type!.Trim();
+        type = type?.Trim();
         // Identities are limited to 256 UTF-8 bytes and must contain no control characters.
         if (string.IsNullOrEmpty(type) || Encoding.UTF8.GetByteCount(type) > 256 ||
             type.Any(c => c < ' ' || c == 127))
@@ -63,7 +63,7 @@ public sealed class GliderReferenceClient : IDisposable
                 query += "&competitionClass=" + Uri.EscapeDataString(label);
             }
         }
-        return new Uri("https://glider-reference.example/api/GetGliderReference.php?" + query);
+        return new Uri((Environment.GetEnvironmentVariable("BELNERIO_REFERENCE_URL") ?? "https://glider-reference.example/api/GetGliderReference.php") + "?" + query);
     }
 
     public async Task<ReferenceResult> GetAsync(Uri uri, CancellationToken token)
@@ -81,7 +81,7 @@ public sealed class GliderReferenceClient : IDisposable
         // body read gets its own 5-second limit.
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeout.CancelAfter(TimeSpan.FromSeconds(5));
-        await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
+        using var stream = await response.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
         using var body = new MemoryStream();
         var buffer = new byte[4096];
         int read;

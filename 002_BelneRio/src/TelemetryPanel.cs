@@ -23,8 +23,9 @@ sealed class TelemetryPanel : Control {
   private IEnumerable<string> VisibleChannels => PanelPresentation.Rows(Preferences.PanelChannels, Metadata?.HasFlaps);
   /// <summary>
   /// Combines the user percentage with the monitor DPI: 150 at 144 DPI gives 1.5 × 1.5 = 2.25.
+  /// The DPI is read from a Graphics of this control, which Mono offers where DeviceDpi is missing.
   /// </summary>
-  private float ContentScale => Preferences.PanelScale / 100f * DeviceDpi / 96f;
+  private float ContentScale { get { using var graphics = CreateGraphics(); return Preferences.PanelScale / 100f * graphics.DpiX / 96f; } }
 
   /// <summary>
   /// Height is 72 units of header and footer plus 23 per row. At least one row is counted so the

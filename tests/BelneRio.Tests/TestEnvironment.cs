@@ -1,0 +1,49 @@
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+
+namespace BelneRio.Tests;
+
+/// <summary>
+/// Keeps the log, settings and window placement of every test in a folder of its own, and runs
+/// all Windows Forms work on one thread, as Mono's Windows Forms expects.
+/// </summary>
+static class TestEnvironment
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "belnerio-tests-" + Guid.NewGuid().ToString("N"));
+    static readonly BlockingCollection<Action> work = new();
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Environment.SetEnvironmentVariable("SIMCONNECT_STANDIN", Path.Combine(Root, "no-simulator.json"));
+        Environment.SetEnvironmentVariable("BELNERIO_REFERENCE_URL", "http://127.0.0.1:9/api/GetGliderReference.php");
+        var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    public static string Folder(string name) => Directory.CreateDirectory(Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    /// <summary>Runs the action on the Windows Forms thread and rethrows what it throws.</summary>
+    public static void OnUiThread(Action action)
+    {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        work.Add(() => { try { action(); } catch (Exception error) { failure = error; } finally { done.Set(); } });
+        done.Wait();
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    /// <summary>Pumps messages until the condition holds, failing after the timeout.</summary>
+    public static void PumpUntil(Func<bool> condition, int seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the window.");
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+}
