@@ -10,13 +10,14 @@ namespace BelneRio.Tests;
 static class TestEnvironment
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "belnerio-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string NoSimulator = Path.Combine(Root, "no-simulator.json");
     static readonly BlockingCollection<Action> work = new();
 
     [ModuleInitializer]
     internal static void Initialize()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-        Environment.SetEnvironmentVariable("SIMCONNECT_STANDIN", Path.Combine(Root, "no-simulator.json"));
+        Environment.SetEnvironmentVariable("SIMCONNECT_STANDIN", NoSimulator);
         Environment.SetEnvironmentVariable("BELNERIO_REFERENCE_URL", "http://127.0.0.1:9/api/GetGliderReference.php");
         var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
