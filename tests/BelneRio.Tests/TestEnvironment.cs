@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 
 namespace BelneRio.Tests;
 
@@ -13,8 +12,8 @@ static class TestEnvironment
     public static readonly string NoSimulator = Path.Combine(Root, "no-simulator.json");
     static readonly BlockingCollection<Action> work = new();
 
-    [ModuleInitializer]
-    internal static void Initialize()
+    // A static constructor, so the runtime runs it once, and before any test reads these paths.
+    static TestEnvironment()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("SIMCONNECT_STANDIN", NoSimulator);
@@ -23,6 +22,9 @@ static class TestEnvironment
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
     }
+
+    /// <summary>Where the program keeps its log, settings and window placement.</summary>
+    public static string DataFolder => Path.GetDirectoryName(Log.FilePath)!;
 
     public static string Folder(string name) => Directory.CreateDirectory(Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N"))).FullName;
 
