@@ -99,4 +99,42 @@ public class FeederFormTests
         }
         finally { File.Delete(settingsPath); }
     }
+
+    [Fact]
+    public void ShowsTheAircraftLimitsFromTheReferenceServiceAndLogsAFailureOnce()
+    {
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var address = $"http://127.0.0.1:{((System.Net.IPEndPoint)free.LocalEndpoint).Port}/";
+        free.Stop();
+        using var service = new System.Net.HttpListener { Prefixes = { address } };
+        service.Start();
+        string? asked = null;
+        _ = Task.Run(async () =>
+        {
+            var context = await service.GetContextAsync();
+            asked = context.Request.Url!.PathAndQuery;
+            var body = System.Text.Encoding.UTF8.GetBytes("""{"ok":true,"schemaVersion":1,"status":"matched","glider":{"gliderKey":"asg29-18","displayName":"ASG 29-18","vneTasKph":285,"maxWeightKg":600,"hasFlaps":true,"flapCount":7,"flapLabels":{"7":"L"}}}""");
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+        });
+        int Failures() => File.Exists(TestEnvironment.LogPath) ? File.ReadAllLines(TestEnvironment.LogPath).Count(line => line.Contains("Aircraft limits unavailable: ")) : 0;
+        int before = Failures();
+        WithSimulator("""{"ATC MODEL":"ASG29","WING SPAN":18,"FLAPS HANDLE INDEX":6,"FLAPS NUM HANDLE POSITIONS":7}""", (_, panel, _, _) =>
+        {
+            // Nothing answers at the tests' reference address.
+            TestEnvironment.PumpUntil(() => Failures() > before);
+            // Two more samples fail the same way without another log line.
+            var later = DateTime.UtcNow.AddSeconds(2.5);
+            TestEnvironment.PumpUntil(() => DateTime.UtcNow > later);
+            Assert.Equal(before + 1, Failures());
+            Assert.Null(panel.Metadata);
+            Environment.SetEnvironmentVariable("BELNERIO_REFERENCE_URL", address + "api/GetGliderReference.php");
+            try { TestEnvironment.PumpUntil(() => panel.Metadata != null); }
+            finally { Environment.SetEnvironmentVariable("BELNERIO_REFERENCE_URL", TestEnvironment.ReferenceUrl); }
+            Assert.Equal("/api/GetGliderReference.php?type=ASG29_18m&wingMeters=18&competitionClass=18m%20flapped", asked);
+            Assert.Equal(("ASG 29-18", 7d), (panel.Metadata!.DisplayName, panel.FlapCount));
+            TestEnvironment.PumpUntil(() => panel.Readings["flaps"].Display == "L");
+        });
+    }
 }

@@ -9,6 +9,8 @@ namespace BelneRio.Tests;
 static class TestEnvironment
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "belnerio-tests-" + Guid.NewGuid().ToString("N"));
+    /// <summary>Nothing listens here, so reference lookups fail at once.</summary>
+    public static readonly string ReferenceUrl = "http://127.0.0.1:9/api/GetGliderReference.php";
     public static readonly string NoSimulator = Path.Combine(Root, "no-simulator.json");
     static readonly BlockingCollection<Action> work = new();
 
@@ -17,7 +19,7 @@ static class TestEnvironment
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("SIMCONNECT_STANDIN", NoSimulator);
-        Environment.SetEnvironmentVariable("BELNERIO_REFERENCE_URL", "http://127.0.0.1:9/api/GetGliderReference.php");
+        Environment.SetEnvironmentVariable("BELNERIO_REFERENCE_URL", ReferenceUrl);
         var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
@@ -25,6 +27,7 @@ static class TestEnvironment
 
     /// <summary>Where the program keeps its log, settings and window placement.</summary>
     public static string DataFolder => Path.GetDirectoryName(Log.FilePath)!;
+    public static string LogPath => Log.FilePath;
 
     public static string Folder(string name) => Directory.CreateDirectory(Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N"))).FullName;
 
