@@ -12,7 +12,8 @@ public class FeederFormTests
         new WindowPlacement(140, 90, 400, 300, false).Save(PlacementPath);
         TestEnvironment.OnUiThread(() =>
         {
-            using var form = new FeederForm(Options.Load(new[] { "--output", output }));
+            // A diagnostic run, so no update check reaches for the update server.
+            using var form = new FeederForm(Options.Load(new[] { "--output", output, "--diagnostic", "60" }));
             form.Show();
             Application.DoEvents();
             var panel = form.Controls.OfType<TelemetryPanel>().Single();
@@ -26,6 +27,23 @@ public class FeederFormTests
         Assert.Equal((60, 70, 400), (saved.X, saved.Y, saved.Width));
     }
     
+    [Fact]
+    public void ANormalStartChecksForUpdatesOnTheStatusLine()
+    {
+        // Mono counts root as an administrator, so the check stops before any download. As another
+        // user it would reach for the update server, which no test may do.
+        if (!new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent()).IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator)) return;
+        var output = TestEnvironment.Folder("output");
+        TestEnvironment.OnUiThread(() =>
+        {
+            using var form = new FeederForm(Options.Load(new[] { "--output", output }));
+            form.Show();
+            var status = form.Controls.OfType<Label>().Single();
+            TestEnvironment.PumpUntil(() => status.Text == "Open the app normally (not as administrator) for automatic updates.");
+            form.Close();
+        });
+    }
+
     /// <summary>Runs a diagnostic FeederForm over the SimConnect stand-in with a flight file.</summary>
     static void WithSimulator(string flight, Action<FeederForm, TelemetryPanel, string, Func<string, string>> test)
     {
