@@ -73,12 +73,19 @@ public class AppUpdateTests
     public void TheGateAdmitsOneHolderAtATime()
     {
         var root = TestEnvironment.Folder("app");
-        Task<bool> OtherThreadEnters() => Task.Run(() => { using var gate = AppUpdate.Enter(root); return gate != null; });
+        bool OtherThreadEnters()
+        {
+            bool entered = false;
+            var thread = new Thread(() => { using var gate = AppUpdate.Enter(root); entered = gate != null; });
+            thread.Start();
+            thread.Join();
+            return entered;
+        }
         using (var gate = AppUpdate.Enter(root))
         {
             Assert.NotNull(gate);
-            Assert.False(OtherThreadEnters().Result);
+            Assert.False(OtherThreadEnters());
         }
-        Assert.True(OtherThreadEnters().Result);
+        Assert.True(OtherThreadEnters());
     }
 }
