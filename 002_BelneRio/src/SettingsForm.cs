@@ -29,6 +29,7 @@ sealed class SettingsForm : Form {
     ForeColor = palette.Text;
     preview.Palette = palette;
     preview.Preferences = Preferences;
+    preview.FlapCount = Sample.FlapCount;
 
     int y = 12;
     foreach (var (property, allowed) in FeederPreferences.Units) {
@@ -77,7 +78,8 @@ sealed class SettingsForm : Form {
     foreach (var channel in Channels.All) list.Items.Add(channel.Name, get().Contains(channel.Id));
     list.ItemCheck += (_, e) => {
       var id = Channels.All[e.Index].Id;
-      set(e.NewValue == CheckState.Checked ? get().Where(other => other != id).Append(id).ToArray() : get().Where(other => other != id).ToArray());
+      var others = get().Where(other => other != id);
+      set((e.NewValue == CheckState.Checked ? others.Append(id) : others).ToArray());
       Redraw();
     };
     int shown = -1;
@@ -93,7 +95,6 @@ sealed class SettingsForm : Form {
 
   void Redraw() {
     preview.Readings = Readings.Create(Sample, Preferences);
-    preview.FlapCount = Sample.FlapCount;
     preview.RefreshSize();
     preview.Invalidate();
     // The dialog grows and shrinks with the preview.

@@ -40,7 +40,8 @@ public class ReadingsTests
     public void FlapsUseTheCatalogLabelsAndCount()
     {
         var sample = new FlightData { FlapIndex = 2, FlapCount = 3 };
-        Assert.Equal(("2", "index"), (Readings.Create(sample, new FeederPreferences())["flaps"].Text, Readings.Create(sample, new FeederPreferences())["flaps"].Unit));
+        var native = Readings.Create(sample, new FeederPreferences())["flaps"];
+        Assert.Equal(("2", "index"), (native.Text, native.Unit));
         Assert.Equal("+1", Readings.Create(sample, new FeederPreferences(), Flapped)["flaps"].Display);
         // The catalog's seven positions admit an index the sample's three do not.
         Assert.Equal(5, Readings.Create(sample with { FlapIndex = 5 }, new FeederPreferences(), Flapped)["flaps"].Value);
