@@ -115,9 +115,9 @@ public sealed class GliderReferenceClient : IDisposable
     {
         using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 16 });
         var root = document.RootElement;
-        if (!root.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True ||
-            !root.TryGetProperty("schemaVersion", out var schema) || !schema.TryGetInt32(out var schemaVersion) || schemaVersion != 1 ||
-            !root.TryGetProperty("status", out var statusElement))
+        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True ||
+            !root.TryGetProperty("schemaVersion", out var schema) || schema.ValueKind != JsonValueKind.Number || !schema.TryGetInt32(out var schemaVersion) || schemaVersion != 1 ||
+            !root.TryGetProperty("status", out var statusElement) || statusElement.ValueKind != JsonValueKind.String)
             throw new InvalidDataException("Unrecognized aircraft reference response.");
         // An unknown aircraft is a valid answer and gets the short 60-second lifetime.
         if (statusElement.GetString() == "unknown")

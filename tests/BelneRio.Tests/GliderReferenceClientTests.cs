@@ -92,6 +92,9 @@ public class GliderReferenceClientTests
     [InlineData("""{"ok":true,"schemaVersion":2,"status":"matched"}""")]
     [InlineData("""{"ok":true,"schemaVersion":1,"status":"matched"}""")]
     [InlineData("""{"ok":true,"schemaVersion":1,"status":"matched","glider":{"displayName":"No key"}}""")]
+    [InlineData("[]")]
+    [InlineData("""{"ok":true,"schemaVersion":"1","status":"unknown"}""")]
+    [InlineData("""{"ok":true,"schemaVersion":1,"status":1}""")]
     public void ParseRefusesInvalidAnswers(string body) =>
         Assert.Throws<InvalidDataException>(() => GliderReferenceClient.Parse(Encoding.UTF8.GetBytes(body)));
 
