@@ -130,15 +130,19 @@ public class FeederFormTests
         string? asked = null;
         _ = Task.Run(async () =>
         {
-            var context = await service.GetContextAsync();
-            asked = context.Request.Url!.PathAndQuery;
-            var body = System.Text.Encoding.UTF8.GetBytes("""{"ok":true,"schemaVersion":1,"status":"matched","glider":{"gliderKey":"asg29-18","displayName":"ASG 29-18","vneTasKph":285,"maxWeightKg":600,"hasFlaps":true,"flapCount":7,"flapLabels":{"7":"L"}}}""");
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            // The first glider asked for has flaps; any later one has none.
+            for (var glider = """{"gliderKey":"asg29-18","displayName":"ASG 29-18","vneTasKph":285,"maxWeightKg":600,"hasFlaps":true,"flapCount":7,"flapLabels":{"7":"L"}}"""; ; glider = """{"gliderKey":"ls8","hasFlaps":false}""")
+            {
+                var context = await service.GetContextAsync();
+                asked ??= context.Request.Url!.PathAndQuery;
+                var body = System.Text.Encoding.UTF8.GetBytes("""{"ok":true,"schemaVersion":1,"status":"matched","glider":""" + glider + "}");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
         });
         int Failures() => File.Exists(TestEnvironment.LogPath) ? File.ReadAllLines(TestEnvironment.LogPath).Count(line => line.Contains("Aircraft limits unavailable: ")) : 0;
         int before = Failures();
-        WithSimulator("""{"ATC MODEL":"ASG29","WING SPAN":18,"FLAPS HANDLE INDEX":6,"FLAPS NUM HANDLE POSITIONS":7}""", (_, panel, _, _) =>
+        WithSimulator("""{"ATC MODEL":"ASG29","WING SPAN":18,"FLAPS HANDLE INDEX":6,"FLAPS NUM HANDLE POSITIONS":7}""", (_, panel, flight, _) =>
         {
             // Nothing answers at the tests' reference address.
             TestEnvironment.PumpUntil(() => Failures() > before);
@@ -148,11 +152,18 @@ public class FeederFormTests
             Assert.Equal(before + 1, Failures());
             Assert.Null(panel.Metadata);
             Environment.SetEnvironmentVariable("BELNERIO_REFERENCE_URL", address + "api/GetGliderReference.php");
-            try { TestEnvironment.PumpUntil(() => panel.Metadata != null); }
+            try
+            {
+                TestEnvironment.PumpUntil(() => panel.Metadata != null);
+                Assert.Equal("/api/GetGliderReference.php?type=ASG29_18m&wingMeters=18&competitionClass=18m%20flapped", asked);
+                Assert.Equal(("ASG 29-18", 7d), (panel.Metadata!.DisplayName, panel.FlapCount));
+                TestEnvironment.PumpUntil(() => panel.Readings["flaps"].Display == "L");
+                // A glider without flaps drops the flaps row, and the panel's height follows it.
+                File.WriteAllText(flight, """{"ATC MODEL":"LS8"}""");
+                TestEnvironment.PumpUntil(() => panel.Metadata.HasFlaps == false);
+                Assert.Equal(panel.ContentSize.Height, panel.Height);
+            }
             finally { Environment.SetEnvironmentVariable("BELNERIO_REFERENCE_URL", TestEnvironment.ReferenceUrl); }
-            Assert.Equal("/api/GetGliderReference.php?type=ASG29_18m&wingMeters=18&competitionClass=18m%20flapped", asked);
-            Assert.Equal(("ASG 29-18", 7d), (panel.Metadata!.DisplayName, panel.FlapCount));
-            TestEnvironment.PumpUntil(() => panel.Readings["flaps"].Display == "L");
         });
     }
 }
