@@ -53,16 +53,16 @@ sealed class TelemetryPanel : Control {
     float right = unscaledWidth - 10;
     using var border = RoundedShape.Create(new(0, 0, (int)unscaledWidth - 1, (int)unscaledHeight - 1), 8);
     using var sidebarBrush = new SolidBrush(Palette.Sidebar);
-    using var lineBrush = new Pen(Palette.Line);
+    using var linePen = new Pen(Palette.Line);
     graphics.FillPath(sidebarBrush, border);
-    graphics.DrawPath(lineBrush, border);
+    graphics.DrawPath(linePen, border);
     using var title = new Font("Segoe UI", 10, FontStyle.Bold);
     using var small = new Font("Segoe UI", 8); using var value = new Font("Segoe UI", 9, FontStyle.Bold);
     using var status = new Font("Segoe UI", 7, FontStyle.Bold);
     DrawText(graphics, "MIRINOR", status, Palette.Accent, new(10, 5, 32, 15));
     DrawText(graphics, Preview ? "PREVIEW • PANEL ONLY" : State, status, Preview ? Palette.Focus : Palette.Muted, new(45, 5, right - 45, 15), true);
     DrawText(graphics, PanelPresentation.AircraftName(Aircraft, Metadata?.DisplayName), title, Palette.Text, new(10, 20, right - 10, 23));
-    graphics.DrawLine(lineBrush, 10, 47, right, 47);
+    graphics.DrawLine(linePen, 10, 47, right, 47);
     float y = 51;
     foreach (string channel in VisibleChannels) {
       // A channel without a reading still takes its row, so rows below it keep their place.
