@@ -265,11 +265,11 @@ internal static class AppUpdate
         CheckStage(root);
         try
         {
-            string me = Path.Combine(stage, HelperExe);
+            string helper = Path.Combine(stage, HelperExe);
             // Opening the staged helper with FileShare.None fails while that helper is still
             // running. The IOException is caught, so the stage stays in place and Prepare reports
             // that an updater is still finishing.
-            if (File.Exists(me)) using (new FileStream(me, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+            if (File.Exists(helper)) using (new FileStream(helper, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             // The owner, journal and finished markers are deleted last, after the other staged
             // files are gone. If deletion stops partway, the folder still shows who owns it and
             // what state it was in.
@@ -567,9 +567,9 @@ internal static class AppUpdate
         File.WriteAllText(Path.Combine(Stage(root), "restart.json"),
             Json(new RestartOptions { output = output, minimized = minimized }));
         // The process id and start ticks let the helper wait for exactly this process to exit.
-        string program = helper, args = (recover ? "--recover-app-update " : "--apply-app-update ") + p.Id + " " +
+        string args = (recover ? "--recover-app-update " : "--apply-app-update ") + p.Id + " " +
             p.StartTime.ToUniversalTime().Ticks;
-        Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = root });
+        Process.Start(new ProcessStartInfo(helper, args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = root });
     }
     internal sealed class RestartOptions { public string? output { get; set; } public bool minimized { get; set; } }
     internal static bool Startup(string root, string? output = null, bool minimized = false)
