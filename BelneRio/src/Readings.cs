@@ -53,8 +53,8 @@ public static class GaugeScales
             case "altitude_agl":return new(Math.Clamp(Math.Sqrt(Math.Max(0,value/609.6)),0,1),false,value<0,value>609.6);
             // Vne is in km/h. Full scale sits at 110% of Vne, and the warning starts at Vne.
             case "tas":if(metadata?.VneTasKph is {} tasVne&&tasVne>0&&double.IsFinite(tasVne))return new(Math.Clamp(value/(tasVne/3.6*1.1),0,1),value>tasVne/3.6,false,value>tasVne/3.6*1.1);break;
-            case "ias":{var ias=metadata?.VneTasKph is {} vne&&vne>0&&double.IsFinite(vne)?vne*1.1/3.6:83.33333333333333;return new(Math.Clamp(value/ias,0,1),false,value<0,value>ias);}
-            case "speed":return new(Math.Clamp(value/111.11111111111111,0,1),false,value<0,value>111.11111111111111);
+            case "ias":{var ias=metadata?.VneTasKph is {} vne&&vne>0&&double.IsFinite(vne)?vne*1.1/3.6:300/3.6;return new(Math.Clamp(value/ias,0,1),false,value<0,value>ias);}
+            case "speed":return new(Math.Clamp(value/(400/3.6),0,1),false,value<0,value>400/3.6);
             // The needle spans 45% to 100% of max weight.
             case "weight":if(metadata?.MaxWeightKg is {} mtow&&mtow>0&&double.IsFinite(mtow))return new(Math.Clamp((value-mtow*0.45)/(mtow*0.55),0,1),value>mtow,false,false);break;
             case "netto":case "vspeed":

@@ -125,7 +125,7 @@ sealed class TelemetryPanel : Control {
       } else {
         // Tas bands run green to 9/11, amber to 10/11 and red beyond. The others run red to √0.1 ≈
         // 0.316, amber to 0.5 and green beyond.
-        double[] stops = id == "tas" ? new[] { 0d, 0.8181818181818181, 0.9090909090909091, 1d } : new[] { 0d, Math.Sqrt(.1), .5, 1d };
+        double[] stops = id == "tas" ? new[] { 0d, 9d / 11, 10d / 11, 1d } : new[] { 0d, Math.Sqrt(.1), .5, 1d };
         var colors = id == "tas" ? new[] { safe, caution, danger } : new[] { danger, caution, safe };
         for (int index = 0; index < 3; index++) {
           float start = rail.Left + rail.Width * (float)stops[index];
